@@ -1,0 +1,74 @@
+using Bluegiga;
+using Bluegiga.BLE.Events.ATTClient;
+using System;
+using System.IO.Ports;
+
+namespace galtaFen.Modules
+{
+    /// <summary>
+    /// Extension class for subscribing observables
+    /// </summary>
+    public static class BGObservableExtensions
+    {
+        /// <summary>
+        /// The command is sent on each subscription, before the source is subscribed. Source values
+        /// and errors pass through, but source completion is not forwarded.
+        /// </summary>
+        public static IObservable<TSource> BGSendCommand<TSource>(this IObservable<TSource> source, BGLib bglib, SerialPort serial, byte[] command)
+        {
+            return System.Reactive.Linq.Observable.Create<TSource>((o) =>
+            {
+                bglib.SendCommand(serial, command);
+                return source.Subscribe(
+                    t => o.OnNext(t),
+                    ex => {
+                        o.OnError(ex);
+                    },
+                    () => {
+                    });
+            });
+        }
+        /// <summary>
+        /// Forwards the source values and completes once the ATT client procedure has completed
+        /// </summary>
+        /// <typeparam name="TSource"></typeparam>
+        /// <param name="source"></param>
+        /// <param name="bglib"></param>
+        /// <returns></returns>
+        public static IObservable<TSource> BGWaitForProcedureCompleted<TSource>(this IObservable<TSource> source, BGLib bglib)
+        {
+            return System.Reactive.Linq.Observable.Create<TSource>((o) =>
+            {
+                // Declared before assignment so the lambda can remove itself after the first
+                // procedure-completed event.
+                ProcedureCompletedEventHandler atherEvtHandler = null;
+                atherEvtHandler = (sender, args) =>
+               {
+                   bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                   o.OnCompleted();
+               };
+
+                bglib.BLEEventATTClientProcedureCompleted += atherEvtHandler;
+
+                // Source values pass through. Source completion only detaches the handler, so the
+                // result completes only when the procedure-completed event fires.
+                var result = source.Subscribe(
+                    t => o.OnNext(t),
+                    ex =>
+                    {
+                        bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                    },
+                    () =>
+                    {
+                        bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+            });
+
+                return result;
+
+            });
+        }
+
+
+
+    }
+}
