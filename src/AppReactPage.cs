@@ -5,7 +5,6 @@ using ReactNative.Modules.Core;
 using ReactNative.Shell;
 using System.Collections.Generic;
 using galtaFen.Modules;
-using System.Windows.Controls;
 using galtaFen.Shell;
 
 namespace galtaFen

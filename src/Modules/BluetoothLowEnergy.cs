@@ -2,8 +2,6 @@ using Bluegiga;
 using Bluegiga.BLE.Events.ATTClient;
 using Bluegiga.BLE.Events.Connection;
 using Bluegiga.BLE.Events.GAP;
-using Bluegiga.BLE.Events.HardwareLib;
-using Bluegiga.BLE.Responses.Connection;
 using Bluegiga.BLE.Responses.GAP;
 using Newtonsoft.Json.Linq;
 using ReactNative.Bridge;

@@ -1,0 +1,141 @@
+// Replacement for Bluegiga's BGLib (no registry serves it): the event arguments and delegates of
+// the responses and events the project subscribes, written from their callers and BGAPI.
+using System;
+
+namespace Bluegiga.BLE.Events.GAP
+{
+    public delegate void ScanResponseEventHandler(object sender, ScanResponseEventArgs e);
+    public class ScanResponseEventArgs : EventArgs
+    {
+        public readonly sbyte rssi;
+        public readonly byte packet_type;
+        public readonly byte[] sender;
+        public readonly byte address_type;
+        public readonly byte bond;
+        public readonly byte[] data;
+        public ScanResponseEventArgs(sbyte rssi, byte packet_type, byte[] sender, byte address_type, byte bond, byte[] data)
+        {
+            this.rssi = rssi;
+            this.packet_type = packet_type;
+            this.sender = sender;
+            this.address_type = address_type;
+            this.bond = bond;
+            this.data = data;
+        }
+    }
+}
+
+namespace Bluegiga.BLE.Responses.GAP
+{
+    public delegate void EndProcedureEventHandler(object sender, EndProcedureEventArgs e);
+    public class EndProcedureEventArgs : EventArgs
+    {
+        public readonly ushort result;
+        public EndProcedureEventArgs(ushort result)
+        {
+            this.result = result;
+        }
+    }
+}
+
+namespace Bluegiga.BLE.Events.Connection
+{
+    public delegate void StatusEventHandler(object sender, StatusEventArgs e);
+    public class StatusEventArgs : EventArgs
+    {
+        public readonly byte connection;
+        public readonly byte flags;
+        public readonly byte[] address;
+        public readonly byte address_type;
+        public readonly ushort conn_interval;
+        public readonly ushort timeout;
+        public readonly ushort latency;
+        public readonly byte bonding;
+        public StatusEventArgs(byte connection, byte flags, byte[] address, byte address_type, ushort conn_interval, ushort timeout, ushort latency, byte bonding)
+        {
+            this.connection = connection;
+            this.flags = flags;
+            this.address = address;
+            this.address_type = address_type;
+            this.conn_interval = conn_interval;
+            this.timeout = timeout;
+            this.latency = latency;
+            this.bonding = bonding;
+        }
+    }
+
+    public delegate void DisconnectedEventHandler(object sender, DisconnectedEventArgs e);
+    public class DisconnectedEventArgs : EventArgs
+    {
+        public readonly byte connection;
+        public readonly ushort reason;
+        public DisconnectedEventArgs(byte connection, ushort reason)
+        {
+            this.connection = connection;
+            this.reason = reason;
+        }
+    }
+}
+
+namespace Bluegiga.BLE.Events.ATTClient
+{
+    public delegate void ProcedureCompletedEventHandler(object sender, ProcedureCompletedEventArgs e);
+    public class ProcedureCompletedEventArgs : EventArgs
+    {
+        public readonly byte connection;
+        public readonly ushort result;
+        public readonly ushort chrhandle;
+        public ProcedureCompletedEventArgs(byte connection, ushort result, ushort chrhandle)
+        {
+            this.connection = connection;
+            this.result = result;
+            this.chrhandle = chrhandle;
+        }
+    }
+
+    public delegate void GroupFoundEventHandler(object sender, GroupFoundEventArgs e);
+    public class GroupFoundEventArgs : EventArgs
+    {
+        public readonly byte connection;
+        public readonly ushort start;
+        public readonly ushort end;
+        public readonly byte[] uuid;
+        public GroupFoundEventArgs(byte connection, ushort start, ushort end, byte[] uuid)
+        {
+            this.connection = connection;
+            this.start = start;
+            this.end = end;
+            this.uuid = uuid;
+        }
+    }
+
+    public delegate void FindInformationFoundEventHandler(object sender, FindInformationFoundEventArgs e);
+    public class FindInformationFoundEventArgs : EventArgs
+    {
+        public readonly byte connection;
+        public readonly ushort chrhandle;
+        public readonly byte[] uuid;
+        public FindInformationFoundEventArgs(byte connection, ushort chrhandle, byte[] uuid)
+        {
+            this.connection = connection;
+            this.chrhandle = chrhandle;
+            this.uuid = uuid;
+        }
+    }
+
+    public delegate void AttributeValueEventHandler(object sender, AttributeValueEventArgs e);
+    public class AttributeValueEventArgs : EventArgs
+    {
+        public readonly byte connection;
+        public readonly ushort atthandle;
+        public readonly byte type;
+        public readonly byte[] value;
+        public AttributeValueEventArgs(byte connection, ushort atthandle, byte type, byte[] value)
+        {
+            this.connection = connection;
+            this.atthandle = atthandle;
+            this.type = type;
+            this.value = value;
+        }
+    }
+}
