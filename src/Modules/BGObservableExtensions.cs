@@ -11,21 +11,23 @@ namespace galtaFen.Modules
     public static class BGObservableExtensions
     {
         /// <summary>
-        /// The command is sent on each subscription, before the source is subscribed. Source values
-        /// and errors pass through, but source completion is not forwarded.
+        /// The command is sent on each subscription, once the source is subscribed, so an answer
+        /// that comes at once is not missed. Source values and errors pass through, but source
+        /// completion is not forwarded.
         /// </summary>
         public static IObservable<TSource> BGSendCommand<TSource>(this IObservable<TSource> source, BGLib bglib, SerialPort serial, byte[] command)
         {
             return System.Reactive.Linq.Observable.Create<TSource>((o) =>
             {
-                bglib.SendCommand(serial, command);
-                return source.Subscribe(
+                var subscription = source.Subscribe(
                     t => o.OnNext(t),
                     ex => {
                         o.OnError(ex);
                     },
                     () => {
                     });
+                bglib.SendCommand(serial, command);
+                return subscription;
             });
         }
         /// <summary>
