@@ -198,6 +198,7 @@ namespace Stubs
                 case (6, 2):
                     discovering = true;
                     Send(0, 6, 2, BGLib.U16(0));
+                    Tick();
                     break;
                 case (6, 4):
                     discovering = false;
