@@ -142,9 +142,11 @@ namespace Stubs
                     received.AddRange(buffer.Take(Math.Max(count, 0)));
                 }
                 var skip = packetMode ? 1 : 0;
-                while (received.Count >= skip + 4 && received.Count >= skip + 4 + ((received[skip] & 7) << 8 | received[skip + 1]))
+                while (received.Count >= skip + 4)
                 {
                     var length = skip + 4 + ((received[skip] & 7) << 8 | received[skip + 1]);
+                    if (received.Count < length)
+                        break;
                     Answer(new PacketReader(received.Skip(skip).Take(length - skip).ToArray()));
                     received.RemoveRange(0, length);
                 }
