@@ -49,9 +49,14 @@ namespace galtaFen.Tests
         }
 
         [Fact]
-        public async Task OnAutoDisconnectFreesTheSlotADisconnectedDeviceHolds()
+        public async Task OnAutoDisconnectFreesOnlyTheSlotAStuckDiscoveryHolds()
         {
             Plug();
+            // A running scan keeps the slot and still resolves.
+            var scan = Call(promise => ble.scan(1, promise));
+            await Task.Delay(300);
+            Assert.Null(await Call(ble.onAutoDisconnect));
+            Assert.Equal(3, (await scan).Count());
             // Discovery on a handle with no link never completes and keeps the command slot.
             ble.discoverAllServicesAndCharacteristics(JObject.FromObject(new Device { id = "01:02:03:04:05:06", connectionHandle = 5 }), new ReactNative.Bridge.Promise());
             await Task.Delay(300);

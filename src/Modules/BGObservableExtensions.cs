@@ -52,20 +52,25 @@ namespace galtaFen.Modules
 
                 bglib.BLEEventATTClientProcedureCompleted += atherEvtHandler;
 
-                // Source values pass through. Source completion only detaches the handler, so the
-                // result completes only when the procedure-completed event fires.
+                // Source values and errors pass through. Source completion keeps the handler, so
+                // the result completes only when the procedure-completed event fires.
                 var result = source.Subscribe(
                     t => o.OnNext(t),
                     ex =>
                     {
                         bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                        o.OnError(ex);
                     },
                     () =>
                     {
-                        bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
             });
 
-                return result;
+                // Disposing also detaches the handler, so an early unsubscribe leaves nothing behind.
+                return System.Reactive.Disposables.Disposable.Create(() =>
+                {
+                    bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                    result.Dispose();
+                });
 
             });
         }

@@ -42,6 +42,12 @@ namespace galtaFen.Modules
         /// </summary>
         static SemaphoreSlim commandSemaphore = new SemaphoreSlim(1, 1);
 
+        /// <summary>
+        /// Set while discoverAllServicesAndCharacteristics holds the command slot, the one wait with
+        /// no time limit, so onAutoDisconnect frees the slot only from a discovery left waiting.
+        /// </summary>
+        static bool discoveryHoldsSemaphore = false;
+
         private bool m_deviceIsConnected = false;
 
         public BluetoothLowEnergy(ReactContext reactContext)
@@ -431,8 +437,10 @@ namespace galtaFen.Modules
             if (!m_deviceIsConnected)
             {
                 // Verify that the Semaphore is being triggered to release memory in the previous function
-                if (commandSemaphore.CurrentCount == 0)
+                if (discoveryHoldsSemaphore && commandSemaphore.CurrentCount == 0)
                 {
+                    discoveryHoldsSemaphore = false;
+
                     // Release semaphore for clean memory
                     commandSemaphore.Release();
                 }
@@ -451,6 +459,8 @@ namespace galtaFen.Modules
             byte[] addr = HexStringToByteArray(finalDevice.id, ':');
 
             await commandSemaphore.WaitAsync();
+
+            discoveryHoldsSemaphore = true;
 
             try
             {
@@ -492,6 +502,8 @@ namespace galtaFen.Modules
             }
             finally
             {
+                discoveryHoldsSemaphore = false;
+
                 // Releases only when the slot is still held, so a release already made elsewhere
                 // is not added on top.
                 if (commandSemaphore.CurrentCount == 0)
