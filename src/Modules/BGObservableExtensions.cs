@@ -43,14 +43,14 @@ namespace galtaFen.Modules
             {
                 // Declared before assignment so the lambda can remove itself after the first
                 // procedure-completed event.
-                ProcedureCompletedEventHandler atherEvtHandler = null;
-                atherEvtHandler = (sender, args) =>
+                ProcedureCompletedEventHandler procedureCompletedHandler = null;
+                procedureCompletedHandler = (sender, args) =>
                {
-                   bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                   bglib.BLEEventATTClientProcedureCompleted -= procedureCompletedHandler;
                    o.OnCompleted();
                };
 
-                bglib.BLEEventATTClientProcedureCompleted += atherEvtHandler;
+                bglib.BLEEventATTClientProcedureCompleted += procedureCompletedHandler;
 
                 // Source values and errors pass through. Source completion keeps the handler, so
                 // the result completes only when the procedure-completed event fires.
@@ -58,7 +58,7 @@ namespace galtaFen.Modules
                     t => o.OnNext(t),
                     ex =>
                     {
-                        bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                        bglib.BLEEventATTClientProcedureCompleted -= procedureCompletedHandler;
                         o.OnError(ex);
                     },
                     () =>
@@ -68,7 +68,7 @@ namespace galtaFen.Modules
                 // Disposing also detaches the handler, so an early unsubscribe leaves nothing behind.
                 return System.Reactive.Disposables.Disposable.Create(() =>
                 {
-                    bglib.BLEEventATTClientProcedureCompleted -= atherEvtHandler;
+                    bglib.BLEEventATTClientProcedureCompleted -= procedureCompletedHandler;
                     result.Dispose();
                 });
 
