@@ -72,19 +72,19 @@ namespace galtaFen.Modules
             // Get all identifier of DataLogger
             using (var search = new ManagementObjectSearcher(@"SELECT * FROM  Win32_PnPEntity"))
             {
-                var test = search.Get().Cast<ManagementBaseObject>().ToList();
+                var entities = search.Get().Cast<ManagementBaseObject>().ToList();
 
-                var getINOIV4USB1 = test.Where(n => n.ToString().Contains(@"VID_0C48&PID_0057") || n.ToString().Contains(@"VID_0C48&PID_0055"))
+                var dongleEntity = entities.Where(n => n.ToString().Contains(@"VID_0C48&PID_0057") || n.ToString().Contains(@"VID_0C48&PID_0055"))
                     .FirstOrDefault();
 
-                if (getINOIV4USB1 != null)
+                if (dongleEntity != null)
                 {
-                    if (getINOIV4USB1.ToString().Contains(@"VID_0C48&PID_0057"))
+                    if (dongleEntity.ToString().Contains(@"VID_0C48&PID_0057"))
                     {
                         bglib.SetPacketMode(true);
                     }
 
-                    var obFullName = (string)getINOIV4USB1.GetPropertyValue(@"Name");
+                    var obFullName = (string)dongleEntity.GetPropertyValue(@"Name");
 
                     // Takes the port from the display name, for example "USB Serial Device
                     // (COM5)". Here end is the offset of ")" after "(COM" (5), so Substring(start
