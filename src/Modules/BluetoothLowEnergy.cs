@@ -456,8 +456,6 @@ namespace galtaFen.Modules
         {
             Device finalDevice = device.ToObject<Device>();
 
-            byte[] addr = HexStringToByteArray(finalDevice.id, ':');
-
             await commandSemaphore.WaitAsync();
 
             discoveryHoldsSemaphore = true;
@@ -475,15 +473,12 @@ namespace galtaFen.Modules
 
                 foreach (var serviceKey in finalDevice.servicesInfo.Keys)
                 {
-                    Action<FindInformationFoundEventHandler> handlerAdd = (h) => bglib.BLEEventATTClientFindInformationFound += h;
-                    Action<FindInformationFoundEventHandler> handlerRemove = (h) => bglib.BLEEventATTClientFindInformationFound -= h;
-
                     // Each service's handle range is searched in turn. Events from other
                     // connections are ignored, so their attributes are not added to this service.
                     await Observable
                         .FromEventPattern<FindInformationFoundEventHandler, FindInformationFoundEventArgs>(
-                            handlerAdd,
-                            handlerRemove
+                            h => bglib.BLEEventATTClientFindInformationFound += h,
+                            h => bglib.BLEEventATTClientFindInformationFound -= h
                         )
                         .BGSendCommand(
                             bglib,
