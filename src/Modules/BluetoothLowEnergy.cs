@@ -535,35 +535,26 @@ namespace galtaFen.Modules
                 return;
             }
 
-            ushort? chrhandle = characteristic.attributeHandle;
+            ushort chrhandle = characteristic.attributeHandle;
 
             await commandSemaphore.WaitAsync();
 
             try
             {
-                var selectedCharacteristic = characteristic;
-
-                byte[] value = await Observable
+                characteristic.value = await Observable
                     .FromEventPattern<AttributeValueEventHandler, AttributeValueEventArgs>(
                         h => bglib.BLEEventATTClientAttributeValue += h,
                         h => bglib.BLEEventATTClientAttributeValue -= h
                     )
-                    .BGSendCommand(bglib, serialAPI, bglib.BLECommandATTClientReadByHandle((byte)finalDevice.connectionHandle, (ushort)chrhandle))
+                    .BGSendCommand(bglib, serialAPI, bglib.BLECommandATTClientReadByHandle((byte)finalDevice.connectionHandle, chrhandle))
                     .Timeout(TimeSpan.FromMilliseconds(180))
                     .Where(x => x.EventArgs.atthandle == chrhandle && x.EventArgs.type == 0)
                     .Take(1)
                     .Select(x => x.EventArgs.value);
 
-                selectedCharacteristic.value = value;
-
-                selectedCharacteristic = null;
-                value = null;
-
                 var charResult = new CharacteristicResponse { device = finalDevice, characteristic = characteristic };
 
                 promise.Resolve(JObject.FromObject(charResult));
-
-                charResult = null;
             }
             catch (TimeoutException)
             {
@@ -628,7 +619,7 @@ namespace galtaFen.Modules
                 return;
             }
 
-            ushort? chrhandle = chr.attributeHandle;
+            ushort chrhandle = chr.attributeHandle;
             ushort? cccHandle = finalDevice.GetCharacteristicCCCHandle(serviceIdentifier, characteristicUUID);
 
             byte[] value;
